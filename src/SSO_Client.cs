@@ -10,7 +10,7 @@ using System.Security.Cryptography;
 
 namespace SSO_AssertClient
 {
-	public class SSO_Client : ErrorCode
+	public class SSO_Client : ErrorCode, iSSO_Client
 	{
 		public static int REQUEST_TYPE_LOGIN = 0;          
 		public static int REQUEST_TYPE_LOGOUT = 1;
