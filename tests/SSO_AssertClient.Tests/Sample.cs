@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using SSO_AssertClient;
+using Stubs;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -17,7 +19,20 @@ namespace SSO_AssertClient.Tests
     /// </summary>
     internal static class Sample
     {
-        internal static readonly string Folder = Prepare("main", "0", "http://127.0.0.1:" + ClosedPort() + "/AssertionRequest");
+        internal static readonly string Endpoint = StartProvider();
+        internal static readonly string Folder = Prepare("main", "0", Endpoint);
+
+        /// <summary>Starts the stand-in provider on a free port; paired-* accounts have sub-accounts.</summary>
+        private static string StartProvider()
+        {
+            string prefix = "http://127.0.0.1:" + ClosedPort() + "/";
+            Dictionary<string, string> pairs = new Dictionary<string, string>();
+            pairs["paired-soap"] = "sub-soap";
+            pairs["paired-settings"] = "sub-settings";
+            pairs["paired-post"] = "sub-post";
+            new IdpStub(prefix, pairs);
+            return prefix + "AssertionRequest";
+        }
 
         internal static string Prepare(string name, string queryMethod, string serverEndpoint)
         {
@@ -26,7 +41,7 @@ namespace SSO_AssertClient.Tests
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample", "keystore.p12"), Path.Combine(folder, "keystore.p12"));
             File.WriteAllText(Path.Combine(folder, "spconfig.properties"),
                 "# test settings\r\nlogflag:1\r\nlocalplace:settings-place\r\nidpurl:http://127.0.0.1/idp\r\nspurl:http://127.0.0.1/sp\r\n" +
-                "serverEndpoint:" + serverEndpoint + "\r\nqueryMethod:" + queryMethod + "\r\nreqSubAccount:0\r\n");
+                "serverEndpoint:" + serverEndpoint + "\r\nqueryMethod:" + queryMethod + "\r\nreqSubAccount:1\r\n");
             return folder;
         }
 
