@@ -1,4 +1,3 @@
-using System.IO;
 using SSO_AssertClient;
 using Xunit;
 
