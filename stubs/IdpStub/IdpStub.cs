@@ -112,10 +112,7 @@ namespace Stubs
             }
             else if (consent.EndsWith(":logout-request"))
             {
-                lock (loggedOut)
-                {
-                    loggedOut.Add(ticket);
-                }
+                loggedOut.Add(ticket);
             }
             else if (consent.EndsWith(":subaccount-request"))
             {
@@ -128,15 +125,9 @@ namespace Stubs
                     status = "Failure:404";
                 }
             }
-            else
+            else if (loggedOut.Contains(ticket))
             {
-                lock (loggedOut)
-                {
-                    if (loggedOut.Contains(ticket))
-                    {
-                        status = "Failure:300";
-                    }
-                }
+                status = "Failure:300";
             }
 
             return "<saml2p:Response xmlns:saml2p=\"" + Protocol + "\" xmlns:saml2=\"" + Assertion + "\""
