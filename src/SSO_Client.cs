@@ -25,6 +25,7 @@ namespace SSO_AssertClient
 		private static Hashtable proconfig = new Hashtable();
 	    internal static string g_ConfigFilePath = string.Empty;
 	    internal static int  g_logflag = 2;
+	    internal static string g_ticketKey = string.Empty;
 		
 		private static int isGetProperties = 0;
 
@@ -55,7 +56,7 @@ namespace SSO_AssertClient
 			byte[] buffer = SSO_FileUtil.StreamToBytes(s);
 
 			string ss = System.Text.Encoding.Default.GetString(buffer);
-			string[] splitLine = ss.Split(new string[]{"\r\n"}, StringSplitOptions.RemoveEmptyEntries);
+			string[] splitLine = ss.Split(new string[]{"\r\n", "\n"}, StringSplitOptions.RemoveEmptyEntries);
 
 			while(i < splitLine.Length)
 			{
@@ -69,7 +70,7 @@ namespace SSO_AssertClient
 				string TmpString = splitLine[i++];
 				string[] confKV = TmpString.Split(new char[1]{':'},2);
 	            partone = confKV[0];
-	            parttwo = confKV[1];
+	            parttwo = confKV.Length > 1 ? confKV[1] : string.Empty;
 				proconfig[partone] = parttwo;
 			}
 
@@ -82,6 +83,7 @@ namespace SSO_AssertClient
 			{
 				g_logflag = 1;
 			}
+			g_ticketKey = proconfig.ContainsKey("ticketKey") ? proconfig["ticketKey"].ToString() : string.Empty;
 			return;
 		}
 

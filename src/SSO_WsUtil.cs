@@ -87,16 +87,13 @@ namespace SSO_AssertClient
 
 		public static XmlDocument QuerySoapWebService(string URL, string MethodName, Hashtable Pars, string XmlNs)
 		{
-			// The namespace is cached before the null check, so a null from a failed WSDL fetch is
-			// stored too and later calls for that URL keep getting null.
-			_xmlNamespaces[URL] = XmlNs;
-
 			if (URL == null || MethodName == null || Pars == null || XmlNs == null)
 			{
 				SSO_LogManager.WriteLog(LogFile.Error, "query soap param null err");
 
 				return null;
 			}
+			_xmlNamespaces[URL] = XmlNs;
 
 			XmlDocument ret = new XmlDocument();
 			try

@@ -1,8 +1,10 @@
 // A plain stand-in for the central identity provider's AssertionRequest service, for local runs
-// and tests only: it is not the provider. It checks each request's XML signature, answers
-// assertion, logout and sub-account requests for plain tickets, and keeps logouts in memory.
+// and tests only: it is not the provider. It checks each request's XML signature and that its
+// IssueInstant is the current UTC time, answers assertion, logout and sub-account requests for
+// plain tickets, and keeps logouts in memory. Its times are UTC.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Security;
@@ -98,10 +100,13 @@ namespace Stubs
                 }
             }
             DateTime notOnOrAfter = fields.ContainsKey("validTime")
-                ? DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(fields["validTime"])).LocalDateTime
-                : DateTime.Now.AddMinutes(30);
+                ? DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(fields["validTime"])).UtcDateTime
+                : DateTime.UtcNow.AddMinutes(30);
             string account = fields.ContainsKey("userAccount") ? fields["userAccount"] : "";
             string consent = doc.DocumentElement.GetAttribute("Consent");
+            DateTime issueInstant;
+            bool issuedNow = DateTime.TryParseExact(doc.DocumentElement.GetAttribute("IssueInstant"), "yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture,
+                DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out issueInstant) && Math.Abs((DateTime.UtcNow - issueInstant).TotalMinutes) < 5;
 
             string status = "Success";
             string subAccount = null;
@@ -109,6 +114,14 @@ namespace Stubs
             if (signatures.Count != 1 || !Verify(doc, (XmlElement)signatures[0]))
             {
                 status = "Failure:201";
+            }
+            else if (!issuedNow)
+            {
+                status = "Failure:206";
+            }
+            else if (account.Length == 0)
+            {
+                status = "Requester";
             }
             else if (consent.EndsWith(":logout-request"))
             {
@@ -133,7 +146,7 @@ namespace Stubs
             return "<saml2p:Response xmlns:saml2p=\"" + Protocol + "\" xmlns:saml2=\"" + Assertion + "\""
                 + (subAccount == null ? "" : " audienceURIVal=\"" + SecurityElement.Escape(subAccount) + "\"") + ">"
                 + "<saml2p:Status><saml2p:StatusCode Value=\"" + Status + status + "\"/></saml2p:Status>"
-                + "<saml2:Assertion><saml2:Conditions NotBefore=\"" + Time(DateTime.Now) + "\" NotOnOrAfter=\"" + Time(notOnOrAfter) + "\"/></saml2:Assertion>"
+                + "<saml2:Assertion><saml2:Conditions NotBefore=\"" + Time(DateTime.UtcNow) + "\" NotOnOrAfter=\"" + Time(notOnOrAfter) + "\"/></saml2:Assertion>"
                 + "</saml2p:Response>";
         }
 
@@ -146,7 +159,7 @@ namespace Stubs
 
         private static string Time(DateTime time)
         {
-            return time.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+            return time.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
         }
     }
 }

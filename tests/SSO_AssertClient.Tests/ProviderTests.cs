@@ -1,3 +1,6 @@
+using System;
+using System.Globalization;
+using System.Threading;
 using SSO_AssertClient;
 using Xunit;
 
@@ -47,10 +50,32 @@ namespace SSO_AssertClient.Tests
             Assert.Equal(300, Login(ticket, 0).getResult());
         }
 
-        [Fact]
-        public void ExpiredTicketGives211()
+        [Theory]
+        [InlineData("ticketId:T-expired*userAccount:expired*validTime:1700000000000*", 211)]
+        [InlineData("ticketId:T-nobody*validTime:{0}*", 220)]
+        public void ExpiredAssertionOrStatusWithoutFailureCodeFails(string ticket, int code)
         {
-            Assert.Equal(211, Login(Sample.Ticket("expired", 1700000000000L), 0).getResult());
+            Assert.Equal(code, Login(string.Format(ticket, Sample.InOneHour()), 0).getResult());
+        }
+
+        [Fact]
+        public void LoginSucceedsUnderAnotherCultureAndTimeZone()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Shanghai");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.Equal(200, Login(Sample.Ticket("abroad", Sample.InOneHour()), 0).getResult());
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

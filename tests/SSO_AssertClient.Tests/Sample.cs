@@ -19,6 +19,7 @@ namespace SSO_AssertClient.Tests
     /// </summary>
     internal static class Sample
     {
+        private const string TicketKey = "TEST_TICKET_KEY1";
         internal static readonly string Endpoint = StartProvider();
         internal static readonly string Folder = Prepare("main", "0", Endpoint);
 
@@ -41,7 +42,7 @@ namespace SSO_AssertClient.Tests
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample", "keystore.p12"), Path.Combine(folder, "keystore.p12"));
             File.WriteAllText(Path.Combine(folder, "spconfig.properties"),
                 "# test settings\r\nlogflag:1\r\nlocalplace:settings-place\r\nidpurl:http://127.0.0.1/idp\r\nspurl:http://127.0.0.1/sp\r\n" +
-                "serverEndpoint:" + serverEndpoint + "\r\nqueryMethod:" + queryMethod + "\r\nreqSubAccount:1\r\n");
+                "serverEndpoint:" + serverEndpoint + "\r\nqueryMethod:" + queryMethod + "\r\nreqSubAccount:1\r\nticketKey:" + TicketKey + "\r\n");
             return folder;
         }
 
@@ -64,7 +65,7 @@ namespace SSO_AssertClient.Tests
 
         internal static string Encrypt(string ticket)
         {
-            RijndaelManaged aes = new RijndaelManaged { Key = Encoding.ASCII.GetBytes("TICKET_KEY_16CHR"), Mode = CipherMode.ECB, Padding = PaddingMode.PKCS7 };
+            RijndaelManaged aes = new RijndaelManaged { Key = Encoding.ASCII.GetBytes(TicketKey), Mode = CipherMode.ECB, Padding = PaddingMode.PKCS7 };
             byte[] plain = Encoding.UTF8.GetBytes(ticket);
             return Convert.ToBase64String(aes.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length));
         }
