@@ -119,7 +119,7 @@ namespace Stubs
             {
                 status = "Failure:206";
             }
-            else if (account.Length == 0)
+            else if (fields.ContainsKey("userAccount") && account.Length == 0)
             {
                 status = "Requester";
             }

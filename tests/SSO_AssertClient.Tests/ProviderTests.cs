@@ -52,7 +52,7 @@ namespace SSO_AssertClient.Tests
 
         [Theory]
         [InlineData("ticketId:T-expired*userAccount:expired*validTime:1700000000000*", 211)]
-        [InlineData("ticketId:T-nobody*validTime:{0}*", 220)]
+        [InlineData("ticketId:T-nobody*userAccount:*validTime:{0}*", 220)]
         public void ExpiredAssertionOrStatusWithoutFailureCodeFails(string ticket, int code)
         {
             Assert.Equal(code, Login(string.Format(ticket, Sample.InOneHour()), 0).getResult());
