@@ -20,6 +20,7 @@ namespace Stubs
         private const string Protocol = "urn:oasis:names:tc:SAML:2.0:protocol";
         private const string Assertion = "urn:oasis:names:tc:SAML:2.0:assertion";
         private const string Status = "urn:oasis:names:tc:SAML:2.0:status:";
+        private const string TimeFormat = "yyyy-MM-dd'T'HH:mm:ss.fff'Z'";
 
         private readonly HttpListener listener = new HttpListener();
         private readonly IDictionary<string, string> subAccounts;
@@ -105,7 +106,7 @@ namespace Stubs
             string account = fields.ContainsKey("userAccount") ? fields["userAccount"] : "";
             string consent = doc.DocumentElement.GetAttribute("Consent");
             DateTime issueInstant;
-            bool issuedNow = DateTime.TryParseExact(doc.DocumentElement.GetAttribute("IssueInstant"), "yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture,
+            bool issuedNow = DateTime.TryParseExact(doc.DocumentElement.GetAttribute("IssueInstant"), TimeFormat, CultureInfo.InvariantCulture,
                 DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out issueInstant) && Math.Abs((DateTime.UtcNow - issueInstant).TotalMinutes) < 5;
 
             string status = "Success";
@@ -159,7 +160,7 @@ namespace Stubs
 
         private static string Time(DateTime time)
         {
-            return time.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
+            return time.ToString(TimeFormat, CultureInfo.InvariantCulture);
         }
     }
 }
