@@ -331,7 +331,7 @@ namespace SSO_AssertClient
 		    respType = SSO_AssertUtil.SSO_AssertUtil_ResponseParse(response);
 		    
 		    result.setResult(respType);
-		    if (respType != 200)
+		    if (respType != ErrorCode.F_RESPONSE_TYPE_SUCCESS)
 		    {
 		        return result;
 		    }
@@ -590,7 +590,7 @@ namespace SSO_AssertClient
 		    respType = SSO_AssertUtil.SSO_AssertUtil_ResponseParse(response);
 		    
 		    result.setResult(respType);
-		    if (respType != 200)
+		    if (respType != ErrorCode.F_RESPONSE_TYPE_SUCCESS)
 		    {
 		        return result;
 		    }
