@@ -49,8 +49,6 @@ namespace SSO_AssertClient
 		{
 			int i = 0;
 			string partone ,parttwo = string.Empty;
-			string confContent = string.Empty;
-			string logflag = string.Empty;
 			///read config file 
 			Stream s = SSO_FileUtil.FileToStream(configPath);
 			byte[] buffer = SSO_FileUtil.StreamToBytes(s);
@@ -67,8 +65,7 @@ namespace SSO_AssertClient
 					continue;
 				}
 
-				string TmpString = splitLine[i++];
-				string[] confKV = TmpString.Split(new char[1]{':'},2);
+				string[] confKV = splitLine[i++].Split(new char[1]{':'},2);
 	            partone = confKV[0];
 	            parttwo = confKV.Length > 1 ? confKV[1] : string.Empty;
 				proconfig[partone] = parttwo;
@@ -374,8 +371,7 @@ namespace SSO_AssertClient
 			    }
 			
 		        //解析返回的HTTP响应消息, 获取子账户
-		        string sa = null;
-		        sa = SSO_AssertUtil.SSO_AssertUtil_ResponseParse_SubAccount(response);
+		        string sa = SSO_AssertUtil.SSO_AssertUtil_ResponseParse_SubAccount(response);
 		        if (sa == null)
 		        {
 		            SSO_LogManager.WriteLog(LogFile.Error, "get sub account err.");
@@ -633,8 +629,7 @@ namespace SSO_AssertClient
 			    }
 			
 		        //解析返回的HTTP响应消息, 获取子账户
-		        string sa = null;
-		        sa = SSO_AssertUtil.SSO_AssertUtil_ResponseParse_SubAccount(response);
+		        string sa = SSO_AssertUtil.SSO_AssertUtil_ResponseParse_SubAccount(response);
 		        if (sa == null)
 		        {
 		            SSO_LogManager.WriteLog(LogFile.Error, "get sub account err.");
