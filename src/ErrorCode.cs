@@ -10,9 +10,6 @@ namespace SSO_AssertClient
         {
         }
 
-        /// <summary>
-        /// These fields are static but not readonly, so any code can reassign them at run time.
-        /// </summary>
         public static int ERROR_SUCCESS = 200;
         public static int PARAM_CHECK_ERR = 600;
         public static int DB_CONNECT_ERR = 501;
@@ -40,9 +37,6 @@ namespace SSO_AssertClient
         public static int F_RESPONSE_TYPE_CREATESESSION_FALSE = F_RESPONSE_TYPE_FALSE_BASE + 8;
         public static int F_RESPONSE_TYPE_SOURCEERR_FALSE   = F_RESPONSE_TYPE_FALSE_BASE + 9;
         public static int F_RESPONSE_TYPE_DESTERR_FALSE     = F_RESPONSE_TYPE_FALSE_BASE + 10;
-        /// <summary>
-        /// 211 is F_RESPONSE_TYPE_FALSE_BASE + 11.
-        /// </summary>
         public static int F_RESPONSE_TYPE_ASSERTEXPEIR_FALSE = F_RESPONSE_TYPE_FALSE_BASE + 11;
         public static int F_RESPONSE_TYPE_CREATERESPONSE_FALSE = F_RESPONSE_TYPE_FALSE_BASE + 12;
         public static int F_RESPONSE_TYPE_VERIFYPARAMNULL_FALSE = F_RESPONSE_TYPE_FALSE_BASE + 13;
