@@ -51,11 +51,11 @@ namespace SSO_AssertClient.Tests
         }
 
         [Theory]
-        [InlineData("ticketId:T-expired*userAccount:expired*validTime:1700000000000*", 211)]
-        [InlineData("ticketId:T-nobody*userAccount:*validTime:{0}*", 220)]
-        public void ExpiredAssertionOrStatusWithoutFailureCodeFails(string ticket, int code)
+        [InlineData("expired", true, 211)]
+        [InlineData("", false, 220)]
+        public void ExpiredAssertionOrStatusWithoutFailureCodeFails(string account, bool expired, int code)
         {
-            Assert.Equal(code, Login(string.Format(ticket, Sample.InOneHour()), 0).getResult());
+            Assert.Equal(code, Login(Sample.Ticket(account, expired ? 1700000000000L : Sample.InOneHour()), 0).getResult());
         }
 
         [Fact]
